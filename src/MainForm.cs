@@ -286,8 +286,8 @@ namespace MarkAudit
             string msg = addedTotal + "개 도면 추가";
             if (dupTotal > 0) msg += ", " + dupTotal + "개는 이미 추가됨";
             if (emptyFolders > 0) msg += ", " + emptyFolders + "개 폴더는 .dwg 없음";
-            _statusLabel.Text = msg + ".";
             UpdateStatus();
+            _statusLabel.Text = msg + ".";
         }
 
         private void OnAddFilesClick(object sender, EventArgs e)
@@ -323,10 +323,9 @@ namespace MarkAudit
 
                 foreach (var p in seenParents) _folderList.Items.Add(p);
 
+                UpdateStatus();
                 if (dup > 0)
                     _statusLabel.Text = added + "개 도면 추가, " + dup + "개는 이미 추가됨 (스킵).";
-
-                UpdateStatus();
             }
         }
 
@@ -601,6 +600,8 @@ namespace MarkAudit
         private static void AuditOneFile(AuditResult r)
         {
             r.Audited = true;
+            r.Issues.Clear();
+            r.BomMark = r.TitleMark = r.DrawNoMark = null;
 
             // 파일명에서 부재 넘버를 못 찾았으면 정답 기준이 없으니 실패 처리
             if (r.FileMark == null)
