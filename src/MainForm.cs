@@ -15,8 +15,8 @@ using ACadSharp.Tables;
 namespace MarkAudit
 {
     /// <summary>
-    /// The main window. It keeps _results and the grid rows in one-to-one order, and it runs the
-    /// audit one file at a time.
+    /// The main window. It keeps _results and the grid rows one to one, each row's Tag holding its
+    /// result, and it runs the audit one file at a time.
     /// </summary>
     public class MainForm : Form
     {
@@ -31,7 +31,7 @@ namespace MarkAudit
         // 파일명에서: 여러 줄 걸침("-" 바로 다음에 줄바꿈)도 안전하게 매치, "-" 사이에 공백 허용
         // 예: "08 MCM-A  \nS100" / "CH1T-SSA300" / "A01 MCM - B100 A"
         private static readonly Regex KeyPattern = new Regex(
-            @"\b([A-Z][A-Z0-9]*-[A-Z0-9]*\d+(?:\s*-\s*\d+)?)\b",
+            @"\b([A-Z][A-Z0-9]*)\s*-\s*([A-Z0-9]*\d+(?:\s*-\s*\d+)?)\b",
             RegexOptions.Compiled);
 
         // 윤곽 밖 단독 줄 (도면 타이틀 형식: "CH1B-RC100 - DETAIL OF..." 같은 것 제외)
@@ -51,6 +51,7 @@ namespace MarkAudit
         private ProgressBar _progressBar;
         private Label _progressLabel;
         private DataGridView _grid;
+        private ContextMenuStrip _addMenu;
 
         private List<AuditResult> _results = new List<AuditResult>();
 
@@ -219,8 +220,10 @@ namespace MarkAudit
         // ---------- [+ 추가 ▼] 버튼 → 폴더/파일 선택 메뉴 드롭다운 ----------
         private void OnAddButtonClick(object sender, EventArgs e)
         {
-            // A new menu is built on every click. It is shown just below the button.
-            var menu = new ContextMenuStrip();
+            // A new menu is built on every click, and the previous one is disposed. It is shown just
+            // below the button.
+            _addMenu?.Dispose();
+            var menu = _addMenu = new ContextMenuStrip();
             menu.Font = Font;
 
             menu.Items.Add("폴더 선택  —  선택한 폴더 안의 모든 .dwg 추가 (다중 선택 가능)",
@@ -500,10 +503,9 @@ namespace MarkAudit
                 // _results and the grid rows cannot change while this loop is suspended.
                 await Task.Run(() => AuditOneFile(r));
 
-                // Row idx is assumed to belong to _results[idx]. This holds because AddSingleFile
-                // appends to both in the same order, RemoveFilesFromFolder removes from both, and
-                // the clear handlers empty both together.
-                var row = _grid.Rows[idx];
+                // The row is found through its Tag, as a click on a column header may have sorted
+                // the grid away from the order of _results.
+                var row = _grid.Rows.Cast<DataGridViewRow>().First(x => x.Tag == r);
                 row.Cells["bom"].Value = r.BomMark ?? "(없음)";
                 row.Cells["title"].Value = r.TitleMark ?? "(없음)";
                 row.Cells["drawno"].Value = r.DrawNoMark ?? "(없음)";
@@ -554,9 +556,10 @@ namespace MarkAudit
             string nameNoExt = Path.GetFileNameWithoutExtension(fileName);
             var m = KeyPattern.Match(nameNoExt);
             if (!m.Success) return null;
-            // For example, " MCM-A \n S100" style line breaks inside a match collapse to single
-            // spaces, so the grid and CSV show one line.
-            return NormalizeSpaces(m.Value);
+            // Whitespace around the mark's own hyphen is dropped, so "MCM - B100" reads MCM-B100 as
+            // in the drawing; line breaks in the rest collapse to single spaces, so the grid and CSV
+            // show one line.
+            return NormalizeSpaces(m.Groups[1].Value + "-" + m.Groups[2].Value);
         }
 
         // "MCM-AS100 - 1" 같은 형식에서 부재명만 비교 (베이스 추출)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -176,6 +177,11 @@ namespace MarkAudit.Tests
                     Assert.Equal(new[] { Color.White, Color.MistyRose },
                         Ui.Grid(form).Rows.Cast<DataGridViewRow>().Select(r => r.DefaultCellStyle.BackColor));
                 }
+
+                // Sorted by a click on the file name header, each row still gets its own file's result.
+                Ui.Grid(form).Sort(Ui.Grid(form).Columns["file"], ListSortDirection.Descending);
+                Ui.WithDialogs(() => Ui.Click(form, "OnAuditClick"), Ui.MessageBox());
+                Assert.Equal(new[] { "FAIL", "OK" }, Ui.Column(form, "status"));
             }
         }
 

@@ -9,6 +9,7 @@ namespace MarkAudit.Tests
         [Theory]
         // parts-list title, drawing title and the lowest standalone mark (held only in an INSERT's attribute)
         [InlineData("A01 MCM-B100.dwg", JobTests.Matching, "MCM-B100|MCM-B100|MCM-B100|")]
+        [InlineData("A01 MCM - B100.dwg", JobTests.Matching, "MCM-B100|MCM-B100|MCM-B100|")]
         [InlineData("A01 MCM-B100.dwg", JobTests.OtherTitle, "MCM-B100|MCM-B200|MCM-B100|도면타이틀=MCM-B200 (≠ MCM-B100)")]
         [InlineData("A01 MCM-B100.dwg", "AC1032 binary", "|||DWG 파싱 실패: InvalidDataException")]
         [InlineData("plan.dwg", JobTests.Matching, "|||파일명에서 부재 넘버 추출 실패")]
