@@ -41,7 +41,7 @@ namespace MarkAudit
 
         // UI
         private ListBox _folderList;
-        private Button _btnAddFolder;
+        private Button _btnAdd;
         private Button _btnRemoveFolder;
         private Button _btnClearFolders;
         private Button _btnRefresh;
@@ -84,14 +84,14 @@ namespace MarkAudit
             };
 
             // [+ 추가 ▼] 버튼 — 클릭 시 폴더/파일 선택 메뉴 드롭다운
-            _btnAddFolder = new Button
+            _btnAdd = new Button
             {
                 Left = 970, Top = 30, Width = 110, Height = 30,
                 Text = "+ 추가  ▼",
                 BackColor = Color.LightSkyBlue,
                 Font = new Font(Font, FontStyle.Bold)
             };
-            _btnAddFolder.Click += OnAddButtonClick;
+            _btnAdd.Click += OnAddButtonClick;
 
             _btnRemoveFolder = new Button
             {
@@ -211,7 +211,7 @@ namespace MarkAudit
             };
 
             Controls.AddRange(new Control[] {
-                lblTop, _folderList, _btnAddFolder, _btnRemoveFolder, _btnClearFolders,
+                lblTop, _folderList, _btnAdd, _btnRemoveFolder, _btnClearFolders,
                 _btnRefresh, _btnAudit, _btnExportCsv,
                 _statusLabel, _progressBar, _progressLabel, _grid, footer, expiryLbl
             });
@@ -232,7 +232,7 @@ namespace MarkAudit
                 null, OnAddFilesClick);
 
             // 버튼 바로 아래 표시
-            menu.Show(_btnAddFolder, 0, _btnAddFolder.Height);
+            menu.Show(_btnAdd, 0, _btnAdd.Height);
         }
 
         private void OnAddFoldersClick(object sender, EventArgs e)
@@ -462,7 +462,7 @@ namespace MarkAudit
         {
             if (_results.Count == 0) return;
 
-            _btnAddFolder.Enabled = false;
+            _btnAdd.Enabled = false;
             _btnRemoveFolder.Enabled = false;
             _btnClearFolders.Enabled = false;
             _btnRefresh.Enabled = false;
@@ -524,7 +524,7 @@ namespace MarkAudit
 
             _progressBar.Visible = false;
             _progressLabel.Visible = false;
-            _btnAddFolder.Enabled = true;
+            _btnAdd.Enabled = true;
             _btnRemoveFolder.Enabled = true;
             _btnClearFolders.Enabled = true;
             _btnRefresh.Enabled = true;
