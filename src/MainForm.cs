@@ -482,7 +482,7 @@ namespace MarkAudit
             }
 
             _progressBar.Minimum = 0;
-            // The maximum is the file count, so Value = idx + 1 reaches it exactly on the last
+            // The maximum is the file count, so Value = i + 1 reaches it exactly on the last
             // file.
             _progressBar.Maximum = _results.Count;
             _progressBar.Value = 0;
@@ -495,8 +495,7 @@ namespace MarkAudit
             // 파일별로: 파싱 → UI 즉시 채움 → 다음 파일
             for (int i = 0; i < _results.Count; i++)
             {
-                int idx = i;
-                AuditResult r = _results[idx];
+                AuditResult r = _results[i];
 
                 // Each file is parsed on a worker thread, but the row updates below run after the
                 // await, back on the UI thread. All list-changing buttons are disabled above, so
@@ -515,8 +514,8 @@ namespace MarkAudit
                 // 불일치 = 연한 핑크 배경, 일치 = 흰색 배경
                 row.DefaultCellStyle.BackColor = r.IsOk ? Color.White : Color.MistyRose;
 
-                _progressBar.Value = idx + 1;
-                _progressLabel.Text = (idx + 1) + " / " + _results.Count;
+                _progressBar.Value = i + 1;
+                _progressLabel.Text = (i + 1) + " / " + _results.Count;
                 _statusLabel.Text = "검수 중: " + r.FileName;
             }
 
