@@ -584,12 +584,12 @@ namespace MarkAudit
 
         // ---------- 도면 파싱 (ACadSharp) ----------
 
+        /// <summary>
+        /// A text value together with its insertion point. Only Y is used, to pick the lowest
+        /// standalone mark.
+        /// </summary>
         private class TextItem
         {
-            /// <summary>
-            /// A text value together with its insertion point. Only Y is used, to pick the lowest
-            /// standalone mark.
-            /// </summary>
             public string Text;
             public double X;
             public double Y;
@@ -646,7 +646,7 @@ namespace MarkAudit
                     // such as the drawing number are typically stored there.
                     if (ent is Insert ins && ins.HasAttributes)
                     {
-                        foreach (ACadSharp.Entities.AttributeEntity att in ins.Attributes)
+                        foreach (AttributeEntity att in ins.Attributes)
                             CollectText(att, all);
                     }
                 }
@@ -738,25 +738,25 @@ namespace MarkAudit
                 // The order of these checks matters. In ACadSharp the attribute types derive from
                 // TextEntity, so the TextEntity test must stay last or attributes would be caught
                 // as plain text.
-                if (ent is ACadSharp.Entities.AttributeEntity attr)          // 도곽 Attribute (Number 등)
+                if (ent is AttributeEntity attr)          // 도곽 Attribute (Number 등)
                 {
                     val = attr.Value;
                     x = attr.InsertPoint.X;
                     y = attr.InsertPoint.Y;
                 }
-                else if (ent is ACadSharp.Entities.AttributeDefinition attd) // 블록 정의
+                else if (ent is AttributeDefinition attd) // 블록 정의
                 {
                     val = attd.Value;
                     x = attd.InsertPoint.X;
                     y = attd.InsertPoint.Y;
                 }
-                else if (ent is ACadSharp.Entities.MText mtx)                // 메모 텍스트
+                else if (ent is MText mtx)                // 메모 텍스트
                 {
                     val = mtx.Value;
                     x = mtx.InsertPoint.X;
                     y = mtx.InsertPoint.Y;
                 }
-                else if (ent is ACadSharp.Entities.TextEntity txt)           // 일반 Text
+                else if (ent is TextEntity txt)           // 일반 Text
                 {
                     val = txt.Value;
                     x = txt.InsertPoint.X;
