@@ -360,8 +360,8 @@ namespace MarkAudit
             if (confirm != DialogResult.OK) return;
 
             _folderList.Items.Clear();
-            // The grid and _results are cleared together to keep row index and result index
-            // aligned.
+            // The grid and _results are cleared together to keep their rows and results one to
+            // one.
             _grid.Rows.Clear();
             _results.Clear();
             UpdateStatus();
@@ -418,8 +418,8 @@ namespace MarkAudit
 
             int rowIdx = _grid.Rows.Add(name, fileMark ?? "(추출 실패)",
                 "(검수 전)", "(검수 전)", "(검수 전)", "—", "");
-            // The Tag links the row to its result object. RemoveFilesFromFolder finds the file's
-            // folder through this link, and rows without a Tag are skipped there.
+            // The Tag links the row to its result object. The audit finds each result's row through
+            // it, and RemoveFilesFromFolder the file's folder; rows without a Tag are skipped there.
             _grid.Rows[rowIdx].Tag = r;
             return true;
         }
